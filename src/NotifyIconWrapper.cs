@@ -66,10 +66,9 @@ namespace InstantGonff {
         private bool isInstantGoOn() {
             var result = silentStart("powercfg", "/a");
 
-            // IndexOf returns -1 when the text is absent, so a match at position 0 would also
-            // count as off; the check depends on powercfg printing this Japanese phrase, so other
-            // display languages always read as off.
-            return 0 < result.IndexOf("スタンバイ (接続されています)");
+            // The check depends on powercfg printing this Japanese phrase, so other display
+            // languages always read as off.
+            return 0 <= result.IndexOf("スタンバイ (接続されています)");
         }
 
         private void setIcon(bool isEnable) {
