@@ -35,11 +35,11 @@ namespace InstantGonff {
                 try {
                     // When the feature is currently on, the hypervisor launch type is set to auto;
                     // otherwise it is set off. The state is flipped only after bcdedit starts
-                    // without throwing.
+                    // and exits with code 0.
                     if(isEnable) {
-                        silentStart("bcdedit", "/set hypervisorlaunchtype auto");
+                        silentStart("bcdedit", "/set hypervisorlaunchtype auto", true);
                     } else {
-                        silentStart("bcdedit", "/set hypervisorlaunchtype off");
+                        silentStart("bcdedit", "/set hypervisorlaunchtype off", true);
                     }
                     isEnable = !isEnable;
                     ((ToolStripMenuItem)sender).Text = "instantGo" + (isEnable ? "無効" : "有効");
@@ -72,7 +72,11 @@ namespace InstantGonff {
         }
 
         private void setIcon(bool isEnable) {
-            notifyIcon1.Icon = new System.Drawing.Icon(System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/icons/" + (isEnable ? "On" : "Off")  + ".ico")).Stream);
+            var oldIcon = notifyIcon1.Icon;
+            using (var stream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/icons/" + (isEnable ? "On" : "Off")  + ".ico")).Stream) {
+                notifyIcon1.Icon = new System.Drawing.Icon(stream);
+            }
+            oldIcon?.Dispose();
         }
 
         private void shutdown(bool restart) {
@@ -80,7 +84,7 @@ namespace InstantGonff {
              silentStart("shutdown", (restart ? "-r" : "-s") + " -t 0 -f");
         }
 
-        private string silentStart(string command, string args) {
+        private string silentStart(string command, string args, bool checkExitCode = false) {
             var startInfo = new ProcessStartInfo(command, args) {
                 CreateNoWindow = true,
                 UseShellExecute = false,
@@ -88,9 +92,16 @@ namespace InstantGonff {
             };
             var proc = Process.Start(startInfo);
             // Reads all output before returning, so the caller blocks until the child process
-            // closes its output. The exit code is never checked, so a failed bcdedit still counts
-            // as success.
-            return proc.StandardOutput.ReadToEnd();
+            // closes its output, and then waits for it to exit. With checkExitCode, a non-zero
+            // exit code throws, so a failed bcdedit does not count as success.
+            using (proc) {
+                var output = proc.StandardOutput.ReadToEnd();
+                proc.WaitForExit();
+                if (checkExitCode && proc.ExitCode != 0) {
+                    throw new Win32Exception(proc.ExitCode);
+                }
+                return output;
+            }
         }
 
         private bool isAdministrator() {
