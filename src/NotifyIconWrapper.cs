@@ -30,8 +30,8 @@ namespace InstantGonff {
                 System.Windows.Application.Current.Shutdown();
             };
 
-            ToolStripMenuItem menuItemTest = new ToolStripMenuItem("instantGo" + (isEnable ? "無効" : "有効"));
-            menuItemTest.Click += (sender, e) => {
+            ToolStripMenuItem menuItemToggle = new ToolStripMenuItem("instantGo" + (isEnable ? "無効" : "有効"));
+            menuItemToggle.Click += (sender, e) => {
                 try {
                     // When the feature is currently on, the hypervisor launch type is set to auto;
                     // otherwise it is set off. The state is flipped only after bcdedit starts
@@ -54,7 +54,7 @@ namespace InstantGonff {
                     System.Windows.Forms.MessageBox.Show("レジストリ変更できませんでした。");
                 } 
             };
-            menuStrip.Items.Add(menuItemTest);
+            menuStrip.Items.Add(menuItemToggle);
             menuStrip.Items.Add(new ToolStripSeparator());
             menuStrip.Items.Add(menuItemExit);
 
